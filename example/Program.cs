@@ -5,7 +5,7 @@ namespace Mivatix.Dbg.Example
 {
   public class Program
   {
-    #region -- Public static definitions --
+    #region -- Private static definitions --
 
     private static readonly BinTrace.EpochId[] EPOCHS =
     {
