@@ -600,7 +600,7 @@ namespace Mivatix.Dbg
 
       if (!initialized) return;
 
-      if (Time.TOW - prevUpdate < updateInterval) return;
+      if (Time.TOW >= prevUpdate && Time.TOW - prevUpdate < updateInterval) return;
 
       prevUpdate = Time.TOW;
       

@@ -78,8 +78,9 @@ namespace Mivatix.Dbg.Tests
       string file = traceFile();
       Assert.Matches(@"^\d{8}_\d{4}\.bin$", Path.GetFileName(file));
 
-      // 250 is taken as 200: 200 and 400 are written, 100 and 350 are within the interval
-      foreach (int tow in new[] { 100, 200, 350, 400 })
+      // 250 is taken as 200: 200 and 400 are written, 100 and 350 are within the interval;
+      // the end of the week and 0 after the weekly roll-over of TOW are written too
+      foreach (int tow in new[] { 100, 200, 350, 400, 604799800, 0 })
       {
         trace.Time.TOW = tow;
         trace.Update();
@@ -90,7 +91,7 @@ namespace Mivatix.Dbg.Tests
       trace.Update(); // after Stop: nothing
 
       Id[] epoch = { Id.Time, Id.SysInfo, Id.GpsInfo, Id.Attitude, Id.VehPos, Id.CtrlOutput };
-      Assert.Equal(epoch.Concat(epoch), readIds(file));
+      Assert.Equal(epoch.Concat(epoch).Concat(epoch).Concat(epoch), readIds(file));
 
       // An interval below 100 is taken as 100, and no category gives the three base epochs only
       BinTrace fast = new BinTrace();
