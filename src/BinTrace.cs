@@ -61,7 +61,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -69,7 +69,7 @@ namespace Mivatix.Dbg
         writer.Write(TOW);
         writer.Write(DateTime.Now.ToBinary());
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, ref int TOW)
@@ -102,7 +102,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -112,7 +112,7 @@ namespace Mivatix.Dbg
         writer.Write(DISK);
         writer.Write((byte)0x0);
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, int TOW)
@@ -151,7 +151,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -170,7 +170,7 @@ namespace Mivatix.Dbg
         writer.Write((byte)0x0);
         writer.Write((byte)0x0);
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, int TOW)
@@ -212,7 +212,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -222,7 +222,7 @@ namespace Mivatix.Dbg
         writer.Write(DiffCorrAge);
         writer.Write(PVTmodeAux);
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, int TOW)
@@ -263,7 +263,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -281,7 +281,7 @@ namespace Mivatix.Dbg
         writer.Write(FrontAngle);
         writer.Write(RearAngle);
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, int TOW)
@@ -328,7 +328,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -347,7 +347,7 @@ namespace Mivatix.Dbg
         writer.Write((byte)0x0);
         writer.Write((byte)0x0);
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, int TOW)
@@ -391,7 +391,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -405,7 +405,7 @@ namespace Mivatix.Dbg
         writer.Write(AI6);
         writer.Write(AI7);
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, int TOW)
@@ -449,7 +449,7 @@ namespace Mivatix.Dbg
 
       public int Write(BinaryWriter writer)
       {
-        writer.Write((short)SYNC);
+        writer.Write(SYNC);
         writer.Write(CRC);
         writer.Write(ID);
         writer.Write(LENGTH);
@@ -468,7 +468,7 @@ namespace Mivatix.Dbg
         writer.Write((byte)0x0);
 
 
-        return (int)LENGTH;
+        return LENGTH;
       }
 
       public static string Read(ref BinaryReader reader, int TOW)
@@ -549,7 +549,7 @@ namespace Mivatix.Dbg
     #endregion
     #region -- Private static definitions --
 
-    private const short SYNC = (short)0x2440;
+    private const short SYNC = 0x2440;
     private const byte HEADERSIZE = 8;
     private const byte PADDING = 0x0;
 
@@ -570,22 +570,22 @@ namespace Mivatix.Dbg
       GpsInfo = new GpsInfoEpoch_t();
 
       TractorAttitude = new AttitudeEpoch_t();
-      TractorAttitude.DeviceId = (byte)0;
+      TractorAttitude.DeviceId = 0;
 
       ImplementAttitude = new AttitudeEpoch_t();
-      ImplementAttitude.DeviceId = (byte)1;
+      ImplementAttitude.DeviceId = 1;
 
       TractorPos = new VehPosEpoch_t();
-      TractorPos.DeviceId = (byte)0;
+      TractorPos.DeviceId = 0;
 
       RearImplementPos = new VehPosEpoch_t();
-      RearImplementPos.DeviceId = (byte)1;
+      RearImplementPos.DeviceId = 1;
 
       MainCtrlOut = new ControlOutputEpoch_t();
-      MainCtrlOut.DeviceId = (byte)0;
+      MainCtrlOut.DeviceId = 0;
 
       Aux1CtrlOut = new ControlOutputEpoch_t();
-      Aux1CtrlOut.DeviceId = (byte)1;
+      Aux1CtrlOut.DeviceId = 1;
 
       AnalogInputs = new AnalogInEpoch_t();
     }
@@ -669,7 +669,7 @@ namespace Mivatix.Dbg
       FileStream fStream = File.OpenRead(file);
       BinaryReader reader = new BinaryReader(fStream);
       
-      version = (int)reader.PeekChar();
+      version = reader.PeekChar();
       
       reader.Close();
       fStream.Close();
@@ -734,13 +734,13 @@ namespace Mivatix.Dbg
 
         while (true)
         {
-          if ((short)((((int)(buffer[1] & 0xff)) << 8) | ((int)buffer[0])) == SYNC)
+          if ((short)(((buffer[1] & 0xff) << 8) | buffer[0]) == SYNC)
           {
             reader.ReadInt16(); // Skip the CRC
 
             // Get the ID
             byte[] id = { reader.ReadByte(), reader.ReadByte() };
-            EpochId epochId = (EpochId)((short)((((int)(id[1] & 0xff)) << 8) | ((int)id[0])));
+            EpochId epochId = (EpochId)(short)(((id[1] & 0xff) << 8) | id[0]);
 
             reader.ReadInt16(); // Skip the LENGTH
 
@@ -910,7 +910,7 @@ namespace Mivatix.Dbg
       fStream = new FileStream(name, FileMode.Create, FileAccess.Write);
       binWriter = new BinaryWriter(fStream);
 
-      binWriter.Write((byte)VERSION);
+      binWriter.Write(VERSION);
   
       totalBytesLogged = sizeof(byte);
     }
