@@ -52,7 +52,7 @@ namespace Mivatix.Dbg
     {
       public const string CSV_HEADER = "TOW;Date;Time";
 
-      private const short ID = (short)0x16A8;
+      private const short ID = (short)EpochId.Time;
       private const short CRC = 0x0;
       private const short LENGTH = 20;
 
@@ -90,7 +90,7 @@ namespace Mivatix.Dbg
     public struct SysInfoEpoch_t
     {
       public const string CSV_HEADER = "TOW;Cpu;Ram;Disk";
-      private const short ID = (short)0x16A9;
+      private const short ID = (short)EpochId.SysInfo;
       private const short CRC = 0x0;
       private const short LENGTH = 12;
 
@@ -110,7 +110,7 @@ namespace Mivatix.Dbg
         writer.Write(CPU);
         writer.Write(RAM);
         writer.Write(DISK);
-        writer.Write((byte)0x0);
+        writer.Write(PADDING);
 
         return LENGTH;
       }
@@ -132,7 +132,7 @@ namespace Mivatix.Dbg
     public struct ProcInfoEpoch_t
     {
       public const string CSV_HEADER = "TOW;GPS;Vehicle;Field;Registration;Navigation;Isobus;VRA;OpenGL;Diagnostics;Height Map;Total";
-      private const short ID = (short)0x16AB;
+      private const short ID = (short)EpochId.ProcInfo;
       private const short CRC = 0x0;
       private const short LENGTH = 32;
 
@@ -167,8 +167,8 @@ namespace Mivatix.Dbg
         writer.Write(Diag);
         writer.Write(HeightMap);
         writer.Write(Total);
-        writer.Write((byte)0x0);
-        writer.Write((byte)0x0);
+        writer.Write(PADDING);
+        writer.Write(PADDING);
 
         return LENGTH;
       }
@@ -198,7 +198,7 @@ namespace Mivatix.Dbg
     public struct GpsInfoEpoch_t
     {
       public const string CSV_HEADER = "TOW;PVTmode;MeanCorrAge;DiffCorrAge;PVTmodeAUX";
-      private const short ID = (short)0x16AA;
+      private const short ID = (short)EpochId.GpsInfo;
       private const short CRC = 0x0;
       private const short LENGTH = 16;
 
@@ -243,7 +243,7 @@ namespace Mivatix.Dbg
     public struct AttitudeEpoch_t
     {
       public const string CSV_HEADER = "TOW;Id;Speed;Roll;Pitch;Yaw;GPSyaw;GPSyawInvalid;TowedYaw;TowedYawInvalid;Reverse;FrontAngle;RearAngle";
-      private const short ID = (short)0x1702;
+      private const short ID = (short)EpochId.Attitude;
       private const short CRC = 0x0;
       private const short LENGTH = 44;
 
@@ -310,7 +310,7 @@ namespace Mivatix.Dbg
     public struct VehPosEpoch_t
     {
       public const string CSV_HEADER = "TOW;Id;NPx;NPy;NPz;DRPx;DRPy;DRPz;ANTx;ANTy;ANTz";
-      private const short ID = (short)0x16FF;
+      private const short ID = (short)EpochId.VehPos;
       private const short CRC = 0x0;
       private const short LENGTH = 48;
 
@@ -343,9 +343,9 @@ namespace Mivatix.Dbg
         writer.Write(ANTx);
         writer.Write(ANTy);
         writer.Write(ANTz);
-        writer.Write((byte)0x0);
-        writer.Write((byte)0x0);
-        writer.Write((byte)0x0);
+        writer.Write(PADDING);
+        writer.Write(PADDING);
+        writer.Write(PADDING);
 
         return LENGTH;
       }
@@ -374,7 +374,7 @@ namespace Mivatix.Dbg
     public struct AnalogInEpoch_t
     {
       public const string CSV_HEADER = "TOW;AI0;AI1;AI2;AI3;AI4;AI5;AI6;AI7";
-      private const short ID = (short)0x1703;
+      private const short ID = (short)EpochId.AnalogIn;
       private const short CRC = 0x0;
       private const short LENGTH = 40;
       
@@ -430,7 +430,7 @@ namespace Mivatix.Dbg
     public struct ControlOutputEpoch_t
     {
       public const string CSV_HEADER = "TOW;Id;Current;Desired;InputError;SteeringFlag;Engaged;ValveOutput1;ValveOutput2;ControlOutput;LateralError;HeadingError";
-      private const short ID = (short)0x1704;
+      private const short ID = (short)EpochId.CtrlOutput;
       private const short CRC = 0x0;
       private const short LENGTH = 44;
 
@@ -465,7 +465,7 @@ namespace Mivatix.Dbg
         writer.Write(ControlOutput);
         writer.Write(LateralError);
         writer.Write(HeadingError);
-        writer.Write((byte)0x0);
+        writer.Write(PADDING);
 
 
         return LENGTH;
