@@ -117,15 +117,11 @@ namespace Mivatix.Dbg
 
       public static string Read(ref BinaryReader reader, int TOW)
       {
-        string line;
-        
-        line = string.Format("{0};{1};{2};{3}",
+        return string.Format("{0};{1};{2};{3}",
                              TOW,
                              reader.ReadByte(),
                              reader.ReadByte(),
                              reader.ReadByte());
-
-        return line;
       }
     }
 
@@ -175,9 +171,7 @@ namespace Mivatix.Dbg
 
       public static string Read(ref BinaryReader reader, int TOW)
       {
-        string line;
-
-        line = string.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11}",
+        return string.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11}",
                              TOW,
                              reader.ReadUInt16(),
                              reader.ReadUInt16(),
@@ -190,8 +184,6 @@ namespace Mivatix.Dbg
                              reader.ReadUInt16(),
                              reader.ReadUInt16(),
                              reader.ReadUInt16());
-
-        return line;
       }
     }
 
@@ -227,16 +219,12 @@ namespace Mivatix.Dbg
 
       public static string Read(ref BinaryReader reader, int TOW)
       {
-        string line;
-
-        line = string.Format("{0};{1};{2};{3:F2};{4}",
+        return string.Format("{0};{1};{2};{3:F2};{4}",
                              TOW,
                              reader.ReadByte(),
                              reader.ReadUInt16(),
                              reader.ReadSingle(),
                              reader.ReadByte());
-
-        return line;
       }
     }
 
@@ -286,9 +274,7 @@ namespace Mivatix.Dbg
 
       public static string Read(ref BinaryReader reader, int TOW)
       {
-        string line;
-
-        line = string.Format("{0};{1};{2:F3};{3:F3};{4:F3};{5:F3};{6:F3};{7};{8:F3};{9};{10};{11:F3};{12:F3}", 
+        return string.Format("{0};{1};{2:F3};{3:F3};{4:F3};{5:F3};{6:F3};{7};{8:F3};{9};{10};{11:F3};{12:F3}", 
                              TOW,
                              reader.ReadByte(),
                              reader.ReadSingle(),
@@ -302,8 +288,6 @@ namespace Mivatix.Dbg
                              reader.ReadBoolean(),
                              reader.ReadSingle(),
                              reader.ReadSingle());
-
-        return line;
       }
     }
 
@@ -352,9 +336,7 @@ namespace Mivatix.Dbg
 
       public static string Read(ref BinaryReader reader, int TOW)
       {
-        string line;
-
-        line = string.Format("{0};{1};{2:F3};{3:F3};{4:F3};{5:F3};{6:F3};{7:F3};{8:F3};{9:F3};{10:F3}", 
+        return string.Format("{0};{1};{2:F3};{3:F3};{4:F3};{5:F3};{6:F3};{7:F3};{8:F3};{9:F3};{10:F3}", 
                              TOW,
                              reader.ReadByte(),
                              reader.ReadSingle(),
@@ -366,8 +348,6 @@ namespace Mivatix.Dbg
                              reader.ReadSingle(),
                              reader.ReadSingle(),
                              reader.ReadSingle());
-
-        return line;
       }
     }
 
@@ -410,9 +390,7 @@ namespace Mivatix.Dbg
 
       public static string Read(ref BinaryReader reader, int TOW)
       {
-        string line;
-
-        line = string.Format("{0};{1:F4};{2:F4};{3:F4};{4:F4};{5:F4};{6:F4};{7:F4};{8:F4}", 
+        return string.Format("{0};{1:F4};{2:F4};{3:F4};{4:F4};{5:F4};{6:F4};{7:F4};{8:F4}", 
                              TOW,
                              reader.ReadSingle(),
                              reader.ReadSingle(),
@@ -422,8 +400,6 @@ namespace Mivatix.Dbg
                              reader.ReadSingle(),
                              reader.ReadSingle(),
                              reader.ReadSingle());
-
-        return line;
       }
     }
 
@@ -473,9 +449,7 @@ namespace Mivatix.Dbg
 
       public static string Read(ref BinaryReader reader, int TOW)
       {
-        string line;
-
-        line = string.Format("{0};{1};{2:F3};{3:F3};{4:F3};{5};{6};{7:F3};{8:F3};{9:F3};{10:F3};{11:F3}", 
+        return string.Format("{0};{1};{2:F3};{3:F3};{4:F3};{5};{6};{7:F3};{8:F3};{9:F3};{10:F3};{11:F3}", 
                              TOW,
                              reader.ReadByte(),
                              reader.ReadSingle(),
@@ -488,8 +462,6 @@ namespace Mivatix.Dbg
                              reader.ReadSingle(),
                              reader.ReadSingle(), 
                              reader.ReadSingle());
-
-        return line;
       }
     }
 
